@@ -1,0 +1,9 @@
+namespace BelvoVik.Tac.ClientServices.Core.Commands.Processing
+{
+    /// <summary>
+    /// Start VPN result
+    /// </summary>
+    public class StartHttpVpnResult : MessageCommandResult
+    {
+    }
+}
