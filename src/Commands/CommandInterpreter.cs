@@ -11,7 +11,6 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands
     using BelvoVik.Tac.ClientServices.Core.Commands.Resources.LogMessage;
     using BelvoVik.Tac.ClientServices.Core.Utils;
     using BelvoVik.Tac.ClientServices.Core.Validation;
-    using BelvoVik.Tac.ClientServices.Shared.Core.Environment;
     using BelvoVik.Tac.ClientServices.Shared.Core.HigherFrameworkDeclarations;
 
     /// <summary>

@@ -2,7 +2,6 @@ using System;
 using Org.BouncyCastle.Utilities;
 using System.DirectoryServices.ActiveDirectory;
 using System.Net.NetworkInformation;
-using BelvoVik.Logs;
 using System.Threading;
 
 namespace BelvoVik.Tac.ClientServices.Core.Commands.Helpers

@@ -17,7 +17,6 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Processing {
     using System.Text;
     using System.Threading;
     using System.Web;
-    using NetFwTypeLib;
     using BelvoVik.Tac.ClientServices.Core.Commands.Helpers;
     using BelvoVik.Tac.ClientServices.Common.Core.Native;
     using BelvoVik.Tac.ClientServices.Common.Core.Utils;

@@ -1,13 +1,9 @@
 using System;
 using System.Reflection;
-using BelvoVik.Tac.ClientServices.Commands.Services;
 using BelvoVik.Tac.ClientServices.Core.Commands;
 using BelvoVik.Tac.ClientServices.Common.Core.Native;
 using BelvoVik.Tac.ClientServices.Core.Commands.Processing;
-using BelvoVik.Tac.ClientServices.Core.Monitoring;
 using BelvoVik.Tac.ClientServices.Core.Utils;
-using BelvoVik.Tac.ClientServices.Core.Utils.Extensions;
-using BelvoVik.Tac.ClientServices.Core.Services;
 using System.IO;
 using Ionic.Zip;
 using System.Security.Cryptography.X509Certificates;
