@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Text;
+using BelvoVik.Tac.ClientServices.Shared;
+
+namespace BelvoVik.Tac.ClientServices.Core.Tests
+{
+    /// <summary>
+    /// A plain request, as the host hands one to the core.
+    /// </summary>
+    internal class TestRequest : IHttpRequest
+    {
+        public TestRequest(string method, string commandName, string body, string origin = null)
+        {
+            Method = method;
+            Url = new Uri("http://127.0.0.1:8741/" + commandName);
+            RawUrl = Url.PathAndQuery;
+            Body = body == null ? null : Encoding.UTF8.GetBytes(body);
+            Headers = new List<IHttpHeader>();
+
+            if (origin != null)
+            {
+                Headers.Add(new HttpHeader("Origin", origin));
+            }
+        }
+
+        /// <summary>
+        /// The folder of the process's main module, where the core keeps settings.xml and Cores/.
+        /// </summary>
+        public static string HostFolder
+        {
+            get { return Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName); }
+        }
+
+        public bool HasRequestBody { get { return Body != null; } }
+        public long ContentLength { get { return Body == null ? 0 : Body.Length; } }
+        public byte[] Body { get; private set; }
+        public Encoding ContentEncoding { get { return Encoding.UTF8; } }
+        public bool IsSecureConnection { get { return false; } }
+        public bool IsAuthenticated { get { return false; } }
+        public IPEndPoint RemoteEndPoint { get { return new IPEndPoint(IPAddress.Loopback, 50000); } }
+        public IPEndPoint LocalEndPoint { get { return new IPEndPoint(IPAddress.Loopback, 8741); } }
+        public string Method { get; private set; }
+        public Version Version { get { return HttpVersion.Version11; } }
+        public string RawUrl { get; private set; }
+        public Uri Url { get; private set; }
+        public IList<IHttpHeader> Headers { get; private set; }
+        public string ConnectionId { get { return "test"; } }
+        public string UniqueId { get { return Guid.NewGuid().ToString("N"); } }
+
+        /// <summary>
+        /// Sends the request through a core, as the host does.
+        /// </summary>
+        public IHttpResponse Send()
+        {
+            return new ClientServicesCore().ProcessRequest(0, 0, this);
+        }
+    }
+}
