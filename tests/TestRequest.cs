@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using BelvoVik.Tac.ClientServices.Shared;
+using StandIn.Portal;
 
 namespace BelvoVik.Tac.ClientServices.Core.Tests
 {
@@ -13,6 +14,25 @@ namespace BelvoVik.Tac.ClientServices.Core.Tests
     /// </summary>
     internal class TestRequest : IHttpRequest
     {
+        /// <summary>The stand-in site, approved always.</summary>
+        public const string ApprovedSite = "http://127.0.0.1:8800";
+
+        /// <summary>A site approved for one day, two days ago.</summary>
+        public const string ExpiredSite = "http://127.0.0.1:8801";
+
+        /// <summary>A site whose certificate the TAC CA did not issue.</summary>
+        public const string ForeignSite = "http://127.0.0.1:8802";
+
+        static TestRequest()
+        {
+            // The core caches the sites of settings.xml once read: write them all before any test reads them.
+            File.Delete(Path.Combine(HostFolder, "settings.xml"));
+            byte[] siteCertificate = Site.Certificate.RawData;
+            Site.Approve(HostFolder, ApprovedSite, 1, DateTime.UtcNow, 0, Site.Guid, siteCertificate);
+            Site.Approve(HostFolder, ExpiredSite, 2, DateTime.UtcNow.AddDays(-2), 0, Site.Guid, siteCertificate);
+            Site.Approve(HostFolder, ForeignSite, 1, DateTime.UtcNow, 0, Site.Guid, Properties.Resources.PS_Root_CA_Cert);
+        }
+
         public TestRequest(string method, string commandName, string body, string origin = null)
         {
             Method = method;

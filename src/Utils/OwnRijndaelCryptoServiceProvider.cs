@@ -5,19 +5,11 @@ namespace BelvoVik.Tac.ClientServices.Core.Utils
     /// <summary>
     /// Rijndael (AES) that does not depend on the platform's crypto service providers being present or allowed.
     /// </summary>
-    internal sealed class OwnRijndaelCryptoServiceProvider : SymmetricAlgorithm
+    /// <remarks>
+    /// It is a Rijndael, so that XML encryption takes it as an AES key-encryption key.
+    /// </remarks>
+    internal sealed class OwnRijndaelCryptoServiceProvider : Rijndael
     {
-        public OwnRijndaelCryptoServiceProvider()
-        {
-            LegalKeySizesValue = new[] { new KeySizes(128, 256, 64) };
-            LegalBlockSizesValue = new[] { new KeySizes(128, 256, 64) };
-            KeySizeValue = 256;
-            BlockSizeValue = 128;
-            FeedbackSizeValue = 128;
-            ModeValue = CipherMode.CBC;
-            PaddingValue = PaddingMode.PKCS7;
-        }
-
         public override ICryptoTransform CreateEncryptor(byte[] rgbKey, byte[] rgbIV)
         {
             using (var algorithm = CreateAlgorithm())
