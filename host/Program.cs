@@ -136,7 +136,7 @@ namespace BelvoVik.Tac.ClientServices.Host
                 RawUrl = request.RawUrl;
                 Url = request.Url;
                 ConnectionId = request.RemoteEndPoint.ToString();
-                UniqueId = request.RequestTraceIdentifier.ToString("N");
+                UniqueId = Guid.NewGuid().ToString("N");
             }
 
             public bool HasRequestBody { get; private set; }

@@ -25,8 +25,20 @@ namespace StandIn.Portal
                     // send <host URL> <command> <parameters JSON> [plain]
                     return Send(args[1], args[2], args[3], address, args.Length > 4 && args[4] == "plain");
 
+                case "serve":
+                    // serve [files folder]: the gateway and the files, until end of input.
+                    using (Gateway.Serve(address + "/", args.Length > 1 ? args[1] : null))
+                    {
+                        Console.WriteLine("Serving " + address + "/. End of input stops.");
+                        while (Console.In.ReadLine() != null)
+                        {
+                        }
+                    }
+
+                    return 0;
+
                 default:
-                    Console.Error.WriteLine("usage: Portal.exe approve <host folder> | send <host URL> <command> <parameters JSON> [plain]");
+                    Console.Error.WriteLine("usage: Portal.exe approve <host folder> | send <host URL> <command> <parameters JSON> [plain] | serve [files folder]");
                     return 2;
             }
         }

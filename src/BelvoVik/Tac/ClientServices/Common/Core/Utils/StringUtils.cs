@@ -7,10 +7,11 @@ namespace BelvoVik.Tac.ClientServices.Common.Core.Utils
     {
         /// <summary>
         /// Overwrites the characters of the string in place, so the secret it held leaves memory.
+        /// An interned string (a literal) is left alone: it is shared by every use of that literal.
         /// </summary>
         public static unsafe void Clear(string value)
         {
-            if (value == null)
+            if (value == null || ReferenceEquals(string.IsInterned(value), value))
             {
                 return;
             }
