@@ -25,6 +25,12 @@ namespace StandIn.Portal
                     // send <host URL> <command> <parameters JSON> [plain]
                     return Send(args[1], args[2], args[3], address, args.Length > 4 && args[4] == "plain");
 
+                case "updates":
+                    // updates <folder>: the signed, the unsigned and the altered update zips.
+                    Updates.Make(args[1]);
+                    Console.WriteLine("Wrote " + Updates.SignedZip + ", " + Updates.UnsignedZip + " and " + Updates.AlteredZip + " into " + args[1]);
+                    return 0;
+
                 case "serve":
                     // serve [files folder]: the gateway and the files, until end of input.
                     using (Gateway.Serve(address + "/", args.Length > 1 ? args[1] : null))
@@ -38,7 +44,7 @@ namespace StandIn.Portal
                     return 0;
 
                 default:
-                    Console.Error.WriteLine("usage: Portal.exe approve <host folder> | send <host URL> <command> <parameters JSON> [plain] | serve [files folder]");
+                    Console.Error.WriteLine("usage: Portal.exe approve <host folder> | send <host URL> <command> <parameters JSON> [plain] | updates <folder> | serve [files folder]");
                     return 2;
             }
         }
