@@ -20,6 +20,9 @@ namespace BelvoVik.Tac.ClientServices.Core.Tests
         /// <summary>A site approved for one day, two days ago.</summary>
         public const string ExpiredSite = "http://127.0.0.1:8801";
 
+        /// <summary>The VPN-always-on feed of the stand-in site.</summary>
+        public const string FeedSite = "https://127.0.0.1:8443";
+
         /// <summary>A site whose certificate the TAC CA did not issue.</summary>
         public const string ForeignSite = "http://127.0.0.1:8802";
 
@@ -29,6 +32,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Tests
             File.Delete(Path.Combine(HostFolder, "settings.xml"));
             byte[] siteCertificate = Site.Certificate.RawData;
             Site.Approve(HostFolder, ApprovedSite, 1, DateTime.UtcNow, 0, Site.Guid, siteCertificate);
+            Site.Approve(HostFolder, FeedSite, 1, DateTime.UtcNow, 0, Site.Guid, siteCertificate);
             Site.Approve(HostFolder, ExpiredSite, 2, DateTime.UtcNow.AddDays(-2), 0, Site.Guid, siteCertificate);
             Site.Approve(HostFolder, ForeignSite, 1, DateTime.UtcNow, 0, Site.Guid, Properties.Resources.PS_Root_CA_Cert);
         }

@@ -33,12 +33,13 @@ namespace StandIn.Portal
                     {
                         Answer(listener.GetContext(), filesFolder);
                     }
+                    catch (ObjectDisposedException)
+                    {
+                        return;
+                    }
                     catch (Exception e)
                     {
-                        if (listener.IsListening)
-                        {
-                            Console.Error.WriteLine("Portal stand-in: " + e.Message);
-                        }
+                        Console.Error.WriteLine("Portal stand-in: " + e.Message);
                     }
                 }
             }) { IsBackground = true }.Start();

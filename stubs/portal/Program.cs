@@ -3,6 +3,7 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace StandIn.Portal
@@ -16,9 +17,27 @@ namespace StandIn.Portal
             switch (args.Length > 0 ? args[0] : string.Empty)
             {
                 case "approve":
-                    // approve <host folder>: the site approved always.
+                    // approve <host folder> [site address]: the site approved always.
+                    address = args.Length > 2 ? args[2].TrimEnd('/') : address;
                     Site.Approve(args[1], address, 1, DateTime.UtcNow, 0, Site.Guid, Site.Certificate.RawData);
                     Console.WriteLine("Approved " + address + " in " + Path.Combine(args[1], "settings.xml"));
+                    return 0;
+
+                case "protect":
+                    // protect <user:password>: the vpnAlwaysOnUser value (ProtectedData, local machine scope).
+                    Console.WriteLine(Convert.ToBase64String(ProtectedData.Protect(Encoding.ASCII.GetBytes(args[1]), new byte[0], DataProtectionScope.LocalMachine)));
+                    return 0;
+
+                case "feed":
+                    // feed <port> <access code> <user:password> <StartHttpVpn parameters JSON>: until end of input.
+                    using (new Feed(int.Parse(args[1]), args[2], args[3], args[4]))
+                    {
+                        Console.WriteLine("Feed on https://127.0.0.1:" + args[1] + "/tgwvpnao/" + args[2] + "/. End of input stops.");
+                        while (Console.In.ReadLine() != null)
+                        {
+                        }
+                    }
+
                     return 0;
 
                 case "send":
@@ -44,7 +63,7 @@ namespace StandIn.Portal
                     return 0;
 
                 default:
-                    Console.Error.WriteLine("usage: Portal.exe approve <host folder> | send <host URL> <command> <parameters JSON> [plain] | updates <folder> | serve [files folder]");
+                    Console.Error.WriteLine("usage: Portal.exe approve <host folder> [site address] | protect <user:password> | feed <port> <access code> <user:password> <StartHttpVpn JSON> | send <host URL> <command> <parameters JSON> [plain] | updates <folder> | serve [files folder]");
                     return 2;
             }
         }
