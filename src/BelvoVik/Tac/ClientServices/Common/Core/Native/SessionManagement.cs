@@ -28,9 +28,10 @@ namespace BelvoVik.Tac.ClientServices.Common.Core.Native
         }
 
         /// <summary>
-        /// Runs the action while impersonating the user of the active console session, and hands it that user's identity.
+        /// Returns a duplicate, of the given type, of the token of the active console session's user.
+        /// The caller closes it.
         /// </summary>
-        public static void RunCodeAsCurrentInteractiveUser(Action<WindowsIdentity> action)
+        public static IntPtr DuplicateUserToken(NativeMethods.TOKEN_TYPE tokenType)
         {
             IntPtr userToken;
 
@@ -39,17 +40,33 @@ namespace BelvoVik.Tac.ClientServices.Common.Core.Native
                 throw new Win32Exception(Marshal.GetLastWin32Error(), "User token query failed.");
             }
 
-            IntPtr impersonationToken = IntPtr.Zero;
-
             try
             {
+                IntPtr duplicate;
+
                 if (!NativeMethods.DuplicateTokenEx(userToken, NativeMethods.TOKEN_ALL_ACCESS, IntPtr.Zero,
-                        NativeMethods.SECURITY_IMPERSONATION_LEVEL.SecurityImpersonation,
-                        NativeMethods.TOKEN_TYPE.TokenImpersonation, out impersonationToken))
+                        NativeMethods.SECURITY_IMPERSONATION_LEVEL.SecurityImpersonation, tokenType, out duplicate))
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error(), "User token duplication failed.");
                 }
 
+                return duplicate;
+            }
+            finally
+            {
+                NativeMethods.CloseHandle(userToken);
+            }
+        }
+
+        /// <summary>
+        /// Runs the action while impersonating the user of the active console session, and hands it that user's identity.
+        /// </summary>
+        public static void RunCodeAsCurrentInteractiveUser(Action<WindowsIdentity> action)
+        {
+            IntPtr impersonationToken = DuplicateUserToken(NativeMethods.TOKEN_TYPE.TokenImpersonation);
+
+            try
+            {
                 using (var identity = new WindowsIdentity(impersonationToken))
                 using (identity.Impersonate())
                 {
@@ -58,12 +75,7 @@ namespace BelvoVik.Tac.ClientServices.Common.Core.Native
             }
             finally
             {
-                if (impersonationToken != IntPtr.Zero)
-                {
-                    NativeMethods.CloseHandle(impersonationToken);
-                }
-
-                NativeMethods.CloseHandle(userToken);
+                NativeMethods.CloseHandle(impersonationToken);
             }
         }
     }

@@ -26,25 +26,11 @@ namespace BelvoVik.Tac.ClientServices.Common.Core.Utils
         {
             exited = false;
             uint exitCode = 0;
-            IntPtr userToken;
-
-            if (!SessionManagement.WTSQueryUserToken(SessionManagement.GetSessionId(), out userToken))
-            {
-                throw new Win32Exception(Marshal.GetLastWin32Error(), "User token query failed.");
-            }
-
-            IntPtr primaryToken = IntPtr.Zero;
+            IntPtr primaryToken = SessionManagement.DuplicateUserToken(NativeMethods.TOKEN_TYPE.TokenPrimary);
             IntPtr environment = IntPtr.Zero;
 
             try
             {
-                if (!NativeMethods.DuplicateTokenEx(userToken, NativeMethods.TOKEN_ALL_ACCESS, IntPtr.Zero,
-                        NativeMethods.SECURITY_IMPERSONATION_LEVEL.SecurityImpersonation,
-                        NativeMethods.TOKEN_TYPE.TokenPrimary, out primaryToken))
-                {
-                    throw new Win32Exception(Marshal.GetLastWin32Error(), "User token duplication failed.");
-                }
-
                 if (useUserEnvironment && !NativeMethods.CreateEnvironmentBlock(out environment, primaryToken, false))
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error(), "User environment creation failed.");
@@ -92,12 +78,7 @@ namespace BelvoVik.Tac.ClientServices.Common.Core.Utils
                     NativeMethods.DestroyEnvironmentBlock(environment);
                 }
 
-                if (primaryToken != IntPtr.Zero)
-                {
-                    NativeMethods.CloseHandle(primaryToken);
-                }
-
-                NativeMethods.CloseHandle(userToken);
+                NativeMethods.CloseHandle(primaryToken);
             }
 
             return exitCode;
