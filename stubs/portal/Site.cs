@@ -49,6 +49,7 @@ namespace StandIn.Portal
         /// </summary>
         public static void Approve(string hostFolder, string address, int approveState, DateTime approveDateUtc, int approvePeriod, string guid, byte[] certificate)
         {
+            Directory.CreateDirectory(hostFolder);
             string path = Path.Combine(hostFolder, "settings.xml");
             var document = new XmlDocument();
 
