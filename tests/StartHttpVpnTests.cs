@@ -18,16 +18,6 @@ namespace BelvoVik.Tac.ClientServices.Core.Tests
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Network", "Connections", "PBK", "rasphone.pbk"); }
         }
 
-        /// <summary>The connections the RAS stand-in holds.</summary>
-        private static string Connections
-        {
-            get
-            {
-                string path = Path.Combine(Environment.GetEnvironmentVariable("TAC_STUB_STATE"), "ras-connections");
-                return File.Exists(path) ? File.ReadAllText(path) : string.Empty;
-            }
-        }
-
         private static JObject Send(object parameters)
         {
             var response = new TestRequest("POST", "StartHttpVpn", Site.WrapParameters(JsonConvert.SerializeObject(parameters)), TestRequest.ApprovedSite).Send();
@@ -50,19 +40,19 @@ namespace BelvoVik.Tac.ClientServices.Core.Tests
             Assert.Contains("[TAC Gateway VPN]", phonebook);
             Assert.Matches(@"(?m)^PhoneNumber=https://gw\.example\.test/vpn/tok\r?$", phonebook);
             Assert.Matches(@"(?m)^IpDnsFlags=" + ipDnsFlags + @"\r?$", phonebook);
-            Assert.Contains("TAC Gateway VPN", Connections);
+            Assert.Contains("TAC Gateway VPN", TestRequest.RasConnections);
         }
 
         [Fact]
         public void DisconnectHangsTheConnectionUp()
         {
             Send(new { Host = "https://gw.example.test/", Token = "tok" });
-            Assert.Contains("TAC Gateway VPN", Connections);
+            Assert.Contains("TAC Gateway VPN", TestRequest.RasConnections);
 
             var result = Send(new { Host = "https://gw.example.test/", Token = "tok", CloseVpnConnection = true });
 
             Assert.Equal("OK", (string)result["Status"]);
-            Assert.DoesNotContain("TAC Gateway VPN", Connections);
+            Assert.DoesNotContain("TAC Gateway VPN", TestRequest.RasConnections);
         }
 
         [Fact]
@@ -71,7 +61,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Tests
             Send(new { Host = "https://gw.example.test/", Token = "tok" });
 
             Assert.Equal(623, RasManager.Connect(new CommandMonitor("EngineEventSource"), true, "No such entry", null, null, null));
-            Assert.DoesNotContain("No such entry", Connections);
+            Assert.DoesNotContain("No such entry", TestRequest.RasConnections);
         }
 
         [Fact]

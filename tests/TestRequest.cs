@@ -59,6 +59,18 @@ namespace BelvoVik.Tac.ClientServices.Core.Tests
             get { return Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName); }
         }
 
+        /// <summary>
+        /// The connections that the RAS stand-in holds, one line each.
+        /// </summary>
+        public static string RasConnections
+        {
+            get
+            {
+                string path = Path.Combine(Environment.GetEnvironmentVariable("TAC_STUB_STATE"), "ras-connections");
+                return File.Exists(path) ? File.ReadAllText(path) : string.Empty;
+            }
+        }
+
         public bool HasRequestBody { get { return Body != null; } }
         public long ContentLength { get { return Body == null ? 0 : Body.Length; } }
         public byte[] Body { get; private set; }

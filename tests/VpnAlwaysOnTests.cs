@@ -18,11 +18,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Tests
 
         private static bool Connected
         {
-            get
-            {
-                string path = Path.Combine(StubState, "ras-connections");
-                return File.Exists(path) && File.ReadAllText(path).Contains("TAC Gateway VPN");
-            }
+            get { return TestRequest.RasConnections.Contains("TAC Gateway VPN"); }
         }
 
         /// <summary>

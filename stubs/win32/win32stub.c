@@ -461,21 +461,21 @@ typedef struct {
     DWORD dest, mask, policy, nextHop, ifIndex, type, proto, age, nextHopAS, metric1, metric2, metric3, metric4, metric5;
 } MIB_IPFORWARDROW;
 
-static int read_routes(MIB_IPFORWARDROW *rows, int max)
+#define MAX_ROUTES 1024
+
+static int read_routes(MIB_IPFORWARDROW *rows)
 {
     char line[512], path[4096], name[64];
     int n = 0;
     FILE *f = fopen("/proc/net/route", "r");
     if (f && fgets(line, sizeof line, f)) {
         unsigned dest, gateway, flags, refs, use, metric, mask;
-        while (n < max && fgets(line, sizeof line, f) &&
+        while (n < MAX_ROUTES && fgets(line, sizeof line, f) &&
                sscanf(line, "%63s %x %x %x %u %u %u %x", name, &dest, &gateway, &flags, &refs, &use, &metric, &mask) == 8) {
-            if (rows) {
-                memset(&rows[n], 0, sizeof rows[n]);
-                rows[n].dest = dest; rows[n].mask = mask; rows[n].nextHop = gateway;
-                rows[n].ifIndex = if_nametoindex(name);
-                rows[n].type = gateway ? 4 : 3; rows[n].proto = 2; rows[n].metric1 = metric;
-            }
+            memset(&rows[n], 0, sizeof rows[n]);
+            rows[n].dest = dest; rows[n].mask = mask; rows[n].nextHop = gateway;
+            rows[n].ifIndex = if_nametoindex(name);
+            rows[n].type = gateway ? 4 : 3; rows[n].proto = 2; rows[n].metric1 = metric;
             n++;
         }
     }
@@ -483,12 +483,8 @@ static int read_routes(MIB_IPFORWARDROW *rows, int max)
         fclose(f);
     state_file("routes", path, sizeof path);
     f = fopen(path, "r");
-    MIB_IPFORWARDROW row;
-    while (f && n < max && fread(&row, sizeof row, 1, f) == 1) {
-        if (rows)
-            rows[n] = row;
+    while (f && n < MAX_ROUTES && fread(&rows[n], sizeof rows[n], 1, f) == 1)
         n++;
-    }
     if (f)
         fclose(f);
     return n;
@@ -497,13 +493,15 @@ static int read_routes(MIB_IPFORWARDROW *rows, int max)
 DWORD GetIpForwardTable(void *table, DWORD *size, BOOL order)
 {
     (void)order;
-    int n = read_routes(NULL, 1024);
+    static MIB_IPFORWARDROW rows[MAX_ROUTES];
+    int n = read_routes(rows);
     DWORD needed = sizeof(DWORD) + n * sizeof(MIB_IPFORWARDROW);
     if (!table || *size < needed) {
         *size = needed;
         return 122; /* ERROR_INSUFFICIENT_BUFFER */
     }
-    *(DWORD *)table = read_routes((MIB_IPFORWARDROW *)((char *)table + sizeof(DWORD)), n);
+    *(DWORD *)table = n;
+    memcpy((char *)table + sizeof(DWORD), rows, n * sizeof(MIB_IPFORWARDROW));
     return 0;
 }
 

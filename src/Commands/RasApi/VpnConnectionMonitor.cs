@@ -24,8 +24,10 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.RasApi
             lock (SyncRoot)
             {
                 StopMonitor();
-                _entryName = entryName;
-                _timer = new Timer(Poll, entryName, PollInterval, PollInterval);
+                // A copy of its own identifies this watch: a poll of an earlier watch of the same entry
+                // that is still running finds another reference and leaves this one alone.
+                _entryName = string.Copy(entryName);
+                _timer = new Timer(Poll, _entryName, PollInterval, PollInterval);
                 Log.Info("VpnConnectionMonitor.StartMonitor(). Watching \"" + entryName + "\".");
             }
         }
