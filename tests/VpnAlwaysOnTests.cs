@@ -22,7 +22,27 @@ namespace BelvoVik.Tac.ClientServices.Core.Tests
         }
 
         /// <summary>
-        /// Runs the VPN-always-on loop for at most the given seconds (or until the VPN is connected)
+        /// The loop's debug file, read while the loop may still append to it.
+        /// </summary>
+        private static string DebugLog
+        {
+            get
+            {
+                string path = Path.Combine(TestRequest.HostFolder, "VPN-AO.log");
+                if (!File.Exists(path))
+                {
+                    return string.Empty;
+                }
+
+                using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                {
+                    return reader.ReadToEnd();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs the VPN-always-on loop for at most the given seconds (or until its Connect() has ended)
         /// while the feed serves, in an application domain whose App.config points the loop at the feed.
         /// Returns what the feed answered.
         /// </summary>
@@ -71,7 +91,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Tests
                 var manager = new VpnAlwaysOnManager();
                 manager.Start();
 
-                for (int i = 0; i < seconds * 10 && !Connected; i++)
+                for (int i = 0; i < seconds * 10 && !DebugLog.Contains("Loop exit"); i++)
                 {
                     Thread.Sleep(100);
                 }
@@ -85,7 +105,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Tests
         {
             string feedLog = RunLoop("192.0.2.53", 20);
 
-            string debugLog = File.ReadAllText(Path.Combine(TestRequest.HostFolder, "VPN-AO.log"));
+            string debugLog = DebugLog;
             Assert.True(Connected, feedLog + debugLog);
             Assert.Contains("?cmd= HTTP/1.1 -> 200 {\"Url\":\"/HealthCheck\"", feedLog);
             Assert.Contains("?cmd=next HTTP/1.1 -> 200 {\"Url\":\"/StartHttpVpn\"", feedLog);
