@@ -1,7 +1,10 @@
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
+using BelvoVik.Tac.ClientServices.Core.Commands;
 using Newtonsoft.Json.Linq;
+using StandIn.Portal;
 using Xunit;
 
 namespace BelvoVik.Tac.ClientServices.Core.Tests
@@ -26,12 +29,40 @@ namespace BelvoVik.Tac.ClientServices.Core.Tests
         }
 
         [Fact]
-        public void UnknownCommandIsNotFound()
+        public void UnknownCommandIsNotFoundAndItsAnswerIsEncrypted()
         {
-            var response = new TestRequest("GET", "NoSuchCommand", null).Send();
+            var response = new TestRequest("GET", "NoSuchCommand", null, TestRequest.ApprovedSite).Send();
 
             Assert.Equal(404, response.StatusCode);
-            Assert.Contains("Unknown command", Encoding.UTF8.GetString(response.Body));
+            Assert.Contains("Unknown command", Site.DecryptAnswer(Encoding.UTF8.GetString(response.Body)));
+
+            // Without an origin there is no site to encrypt the answer to.
+            response = new TestRequest("GET", "NoSuchCommand", null).Send();
+
+            Assert.Equal(500, response.StatusCode);
+            Assert.DoesNotContain("Unknown command", Encoding.UTF8.GetString(response.Body ?? new byte[0]));
+        }
+
+        [Fact]
+        public void CommandCompletedWithErrorsAndNoResultIsPartialContent()
+        {
+            var command = new PartialCommand();
+            var response = CommandInterpreter.Execute(command, new CommandContext { CommandName = "Partial" });
+
+            Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
+            Assert.DoesNotContain(command, CommandInterpreter.RunningCommands);
+        }
+
+        [CommandName("Partial")]
+        private class PartialCommand : ICommand<ICommandParameters, ICommandResult>
+        {
+            public CommandState State { get { return CommandState.CompletedWithErrors; } }
+            public ICommandParameters Parameters { get { return null; } }
+            public ICommandResult Result { get { return null; } }
+            public IMonitor Monitor { get { return null; } }
+            public ICommandResult CreateResult() { return null; }
+            public void ReadParameters(string jsonString) { }
+            public void Run(CommandContext context) { }
         }
 
         [Fact]

@@ -108,11 +108,14 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands
             var stringBuilder = new StringBuilder(10);
             int number = 0;
 
-            foreach (var runningCommand in RunningCommands)
+            lock (RunningCommands)
             {
-                number++;
-                string commandInformation = string.Format("{2:000}, Name: {0}, State: {1}", runningCommand.GetType().Name, runningCommand.State, number);
-                stringBuilder.AppendLine(commandInformation);
+                foreach (var runningCommand in RunningCommands)
+                {
+                    number++;
+                    string commandInformation = string.Format("{2:000}, Name: {0}, State: {1}", runningCommand.GetType().Name, runningCommand.State, number);
+                    stringBuilder.AppendLine(commandInformation);
+                }
             }
 
             return stringBuilder.ToString();
@@ -144,7 +147,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands
                     // Break out after 100 iterations, prepare a log entry with the running commands list.
                     if (attempt == 100)
                     {
-                        Monitor.Info("Unable to shutdown CommandInterpreter gracefully. Timeout expired. Running commands list:\n", DumpRunningCommands());
+                        Monitor.Info("Unable to shutdown CommandInterpreter gracefully. Timeout expired. Running commands list:\n{0}", DumpRunningCommands());
                         break;
                     }
                     else
@@ -489,7 +492,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands
 
                         if (command.Result == null)
                         {
-                            response.StatusDescription = command.Result.Message;
+                            response.StatusDescription = "Partial content";
                         }
                         else
                         {

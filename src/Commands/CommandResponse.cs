@@ -67,10 +67,10 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands
                 httpResponse.ContentEncoding = System.Text.Encoding.UTF8;
                 httpResponse.Headers.Add(new HttpHeader("Content-Type", "application/json"));
 
-                if (encryptResponseBody && !string.IsNullOrEmpty(origin))
+                if (encryptResponseBody)
                 {
-                    // Sanitize input of the host name.
-                    string originHost = origin;
+                    // Sanitize input of the host name. Without an origin no site matches and the response is refused.
+                    string originHost = origin ?? string.Empty;
 
                     if (!originHost.EndsWith("/"))
                     {
