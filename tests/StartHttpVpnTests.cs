@@ -56,6 +56,17 @@ namespace BelvoVik.Tac.ClientServices.Core.Tests
         }
 
         [Fact]
+        public void ConnectWhoseRoutesCannotBeSetFails()
+        {
+            string json = JsonConvert.SerializeObject(new { Host = "https://gw.example.test/", Token = "tok", ClientRoutes = "10.20.0.0/16", GwIpAddressV4 = "192.0.2.1" });
+            var response = new TestRequest("POST", "StartHttpVpn", Site.WrapParameters(json), TestRequest.ApprovedSite).Send();
+
+            // No PPP interface is found here for the routes.
+            Assert.Equal(500, response.StatusCode);
+            Assert.Contains("State: 302", response.StatusMessage);
+        }
+
+        [Fact]
         public void DialOfAnEntryMissingFromThePhonebookReportsTheRasCode()
         {
             Send(new { Host = "https://gw.example.test/", Token = "tok" });

@@ -105,7 +105,10 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Helpers
             var routeList = new List<RouteEntry>();
             try
             {
-                GetIpForwardTable(forwardTablePtr, ref forwardTableSize, true);
+                if (GetIpForwardTable(forwardTablePtr, ref forwardTableSize, true) != 0)
+                {
+                    return routeList;
+                }
 
                 IPForwardTable ft = (IPForwardTable)Marshal.PtrToStructure(forwardTablePtr, typeof(IPForwardTable));
 

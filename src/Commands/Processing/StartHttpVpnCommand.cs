@@ -15,6 +15,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Processing {
     using System.Net.NetworkInformation;
     using System.Net.Sockets;
     using System.Text;
+    using System.Text.RegularExpressions;
     using System.Threading;
     using System.Web;
     using BelvoVik.Tac.ClientServices.Core.Commands.Helpers;
@@ -414,7 +415,9 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Processing {
                                         addArguments += " " + Parameters.GwIpAddressV4;
                                     }
 
-                                    addArguments = addArguments.Replace("/", " MASK ").Trim(); // Support CIDR
+                                    // Support CIDR: a prefix length becomes the mask that route add takes
+                                    addArguments = Regex.Replace(addArguments, @"/([0-9]|[12][0-9]|3[0-2])(?=\s|$)", m => "/" + new IPAddress(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(m.Groups[1].Value == "0" ? 0 : -1 << (32 - int.Parse(m.Groups[1].Value))))));
+                                    addArguments = addArguments.Replace("/", " MASK ").Trim();
 
                                     var routeAddSuccess = false;
 
@@ -592,7 +595,9 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Processing {
                 return;
             }
             finally {
-                State = CommandState.Completed;
+                if (State == CommandState.Running) {
+                    State = CommandState.Completed;
+                }
             }
         }
 
