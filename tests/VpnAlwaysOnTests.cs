@@ -41,12 +41,15 @@ namespace BelvoVik.Tac.ClientServices.Core.Tests
             }
         }
 
+        private const string StartHttpVpnParameters = "{\"Host\":\"https://gw.example.test/\",\"Token\":\"tok\"}";
+
         /// <summary>
         /// Runs the VPN-always-on loop for at most the given seconds (or until its Connect() has ended)
         /// while the feed serves, in an application domain whose App.config points the loop at the feed.
-        /// Returns what the feed answered.
+        /// The feed serves from the start, or only once the loop's first try has failed. Returns what the
+        /// feed answered.
         /// </summary>
-        private static string RunLoop(string trustedDns, int seconds)
+        private static string RunLoop(string trustedDns, int seconds, string startHttpVpnParameters = StartHttpVpnParameters, bool feedAfterFirstTry = false)
         {
             Directory.CreateDirectory(StubState);
             File.WriteAllText(Path.Combine(StubState, "ras-connections"), string.Empty);
@@ -65,16 +68,41 @@ namespace BelvoVik.Tac.ClientServices.Core.Tests
 
             AppDomain domain = AppDomain.CreateDomain("VpnAlwaysOn", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
 
+            Func<Feed> serve = () => new Feed(new Uri(TestRequest.FeedSite).Port, "code1", "user:secret", startHttpVpnParameters);
+            Feed feed = feedAfterFirstTry ? null : serve();
+            var lateFeed = new Thread(() =>
+            {
+                for (int i = 0; i < seconds * 10 && !DebugLog.Contains("First data:"); i++)
+                {
+                    Thread.Sleep(100);
+                }
+
+                feed = serve();
+            });
+
             try
             {
-                using (var feed = new Feed(new Uri(TestRequest.FeedSite).Port, "code1", "user:secret", "{\"Host\":\"https://gw.example.test/\",\"Token\":\"tok\"}"))
+                if (feedAfterFirstTry)
                 {
-                    ((LoopRunner)domain.CreateInstanceAndUnwrap(typeof(LoopRunner).Assembly.FullName, typeof(LoopRunner).FullName)).Run(seconds);
-                    return feed.Log;
+                    lateFeed.Start();
                 }
+
+                ((LoopRunner)domain.CreateInstanceAndUnwrap(typeof(LoopRunner).Assembly.FullName, typeof(LoopRunner).FullName)).Run(seconds);
+
+                if (feedAfterFirstTry)
+                {
+                    lateFeed.Join();
+                }
+
+                return feed.Log;
             }
             finally
             {
+                if (feed != null)
+                {
+                    feed.Dispose();
+                }
+
                 AppDomain.Unload(domain);
                 File.Delete(config);
             }
@@ -110,6 +138,26 @@ namespace BelvoVik.Tac.ClientServices.Core.Tests
             Assert.Contains("?cmd= HTTP/1.1 -> 200 {\"Url\":\"/HealthCheck\"", feedLog);
             Assert.Contains("?cmd=next HTTP/1.1 -> 200 {\"Url\":\"/StartHttpVpn\"", feedLog);
             Assert.Contains("Loop exit. State: Connected", debugLog);
+        }
+
+        [Fact]
+        public void WhenThePortalCannotBeReachedAtFirstTheLoopConnectsLater()
+        {
+            string feedLog = RunLoop("192.0.2.53", 20, feedAfterFirstTry: true);
+
+            Assert.True(Connected, feedLog + DebugLog);
+            Assert.Contains("Loop exit. State: Connected", DebugLog);
+        }
+
+        [Fact]
+        public void WhenStartHttpVpnIsRefusedTheLoopIsReadyToTryAgain()
+        {
+            // Without a token the StartHttpVpn parameters are not valid: 400.
+            string feedLog = RunLoop("192.0.2.53", 20, "{\"Host\":\"https://gw.example.test/\"}");
+
+            Assert.Contains("?cmd=next HTTP/1.1 -> 200 {\"Url\":\"/StartHttpVpn\"", feedLog);
+            Assert.Contains("Loop exit. State: None", DebugLog);
+            Assert.False(Connected);
         }
 
         [Fact]

@@ -515,6 +515,10 @@ namespace BelvoVik.Tac.ClientServices.Core.VpnAlwaysOn
                 {
                     _state = VpnState.Connected;
                 }
+                else
+                {
+                    _state = VpnState.None;
+                }
 
                 if (_debug)
                 {
@@ -523,6 +527,7 @@ namespace BelvoVik.Tac.ClientServices.Core.VpnAlwaysOn
             }
             catch (Exception x)
             {
+                _state = VpnState.None;
                 Helper.WriteErrorToEventLog(x);
             }
         }
@@ -579,6 +584,11 @@ namespace BelvoVik.Tac.ClientServices.Core.VpnAlwaysOn
         public void Stop()
         {
             _started = false;
+
+            if (_backgroundTimer != null)
+            {
+                _backgroundTimer.Dispose();
+            }
         }
     }
 }
