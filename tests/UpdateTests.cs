@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using BelvoVik.Tac.ClientServices.Common.Core.Native;
 using StandIn.Portal;
 using Xunit;
@@ -88,6 +89,9 @@ namespace BelvoVik.Tac.ClientServices.Core.Tests
             Assert.Contains("Unable to load certificate from file.", unsigned.Item2);
 
             Assert.False(Directory.Exists(Path.Combine(TestRequest.HostFolder, "Cores", "v2-0-0-0")));
+
+            // The downloads left SSL 3.0 off.
+            Assert.False(ServicePointManager.SecurityProtocol.HasFlag(SecurityProtocolType.Ssl3));
         }
     }
 }

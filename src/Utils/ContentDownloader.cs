@@ -30,7 +30,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Utils
             bool Success = false;
             try
             {
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 Success = true;
             }
             catch (Exception ex)
@@ -42,7 +42,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Utils
             {
                 try
                 {
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
                 }
                 catch
                 {

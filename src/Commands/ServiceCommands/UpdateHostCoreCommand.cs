@@ -109,34 +109,35 @@ public class UpdateHostCoreCommand : CommandBase<UpdateHostCoreParameters, Updat
                 {
                     fs.Unlock(0, fs.Length);
                 }
-            }
 
-            lock (SyncRoot)
-            {
-                // Get existing file path and check if it exists.
-                var baseDirectory = Path.GetFullPath(new FileInfo(exeTempPath).DirectoryName);
-                var existPath = Path.GetFullPath(Path.Combine(baseDirectory, exeFileName));
-                var baseDirectoryPrefix = baseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                if (!existPath.StartsWith(baseDirectoryPrefix, StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidOperationException("Update file path is outside of the host directory. Path: \"" + existPath + "\".");
-                if (!File.Exists(existPath))
-                    throw new InvalidOperationException("Unable to locate existing file. Path: \"" + existPath + "\".");
+                // The source stays open (no writer shares it) until it has been copied.
+                lock (SyncRoot)
+                {
+                    // Get existing file path and check if it exists.
+                    var baseDirectory = Path.GetFullPath(new FileInfo(exeTempPath).DirectoryName);
+                    var existPath = Path.GetFullPath(Path.Combine(baseDirectory, exeFileName));
+                    var baseDirectoryPrefix = baseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                    if (!existPath.StartsWith(baseDirectoryPrefix, StringComparison.OrdinalIgnoreCase))
+                        throw new InvalidOperationException("Update file path is outside of the host directory. Path: \"" + existPath + "\".");
+                    if (!File.Exists(existPath))
+                        throw new InvalidOperationException("Unable to locate existing file. Path: \"" + existPath + "\".");
 
-                // Ensure source is newer than existing file.
-                var existAssembly = AssemblyName.GetAssemblyName(existPath);
-                var sourceAssembly = AssemblyName.GetAssemblyName(sourceTempPath);
-                if (existAssembly.Version >= sourceAssembly.Version)
-                    throw new InvalidOperationException("Unable to update versions. Current version: \"" + existAssembly.Version + "\". New version: \"" + sourceAssembly.Version + "\".");
+                    // Ensure source is newer than existing file.
+                    var existAssembly = AssemblyName.GetAssemblyName(existPath);
+                    var sourceAssembly = AssemblyName.GetAssemblyName(sourceTempPath);
+                    if (existAssembly.Version >= sourceAssembly.Version)
+                        throw new InvalidOperationException("Unable to update versions. Current version: \"" + existAssembly.Version + "\". New version: \"" + sourceAssembly.Version + "\".");
                
-                // Copy new file.
-                File.Copy(sourceTempPath, existPath, true);
+                    // Copy new file.
+                    File.Copy(sourceTempPath, existPath, true);
 
-                // Set restart flag.
-                Environment.SetEnvironmentVariable("TAC-RESTART-NEEDED", "1");
+                    // Set restart flag.
+                    Environment.SetEnvironmentVariable("TAC-RESTART-NEEDED", "1");
 
-                var readyFilePath = Path.Combine(new FileInfo(exeTempPath).DirectoryName, "ready.dat");
-                try { File.Delete(readyFilePath); }
-                catch { }
+                    var readyFilePath = Path.Combine(new FileInfo(exeTempPath).DirectoryName, "ready.dat");
+                    try { File.Delete(readyFilePath); }
+                    catch { }
+                }
             }
 
             Monitor.Info("Host core update complete. Host restart required.");

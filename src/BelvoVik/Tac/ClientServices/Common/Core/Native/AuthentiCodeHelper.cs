@@ -141,10 +141,9 @@ namespace BelvoVik.Tac.ClientServices.Common.Core.Native
                                     {
                                         X509Chain chain = new X509Chain();
                                         chain.ChainPolicy.RevocationFlag = X509RevocationFlag.EndCertificateOnly;
-                                        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                                        chain.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
-                                        chain.Build(new X509Certificate2(certificate));
-                                        if (chain.ChainElements != null && chain.ChainElements.Count > 0)
+                                        chain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
+                                        chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority | X509VerificationFlags.IgnoreEndRevocationUnknown;
+                                        if (chain.Build(new X509Certificate2(certificate)) && chain.ChainElements != null && chain.ChainElements.Count > 0)
                                         {
                                             X509Certificate2 rootCertificate = chain.ChainElements[chain.ChainElements.Count - 1].Certificate;
                                             if (rootCertificate != null)
@@ -276,10 +275,9 @@ namespace BelvoVik.Tac.ClientServices.Common.Core.Native
             {
                 X509Chain chain = new X509Chain();
                 chain.ChainPolicy.RevocationFlag = X509RevocationFlag.EndCertificateOnly;
-                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                chain.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
-                chain.Build(new X509Certificate2(parentCert));
-                if (chain.ChainElements == null || chain.ChainElements.Count <= 0)
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
+                chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority | X509VerificationFlags.IgnoreEndRevocationUnknown;
+                if (!chain.Build(new X509Certificate2(parentCert)) || chain.ChainElements == null || chain.ChainElements.Count <= 0)
                 {
                     return false;
                 }
@@ -315,10 +313,9 @@ namespace BelvoVik.Tac.ClientServices.Common.Core.Native
             {
                 X509Chain chain = new X509Chain();
                 chain.ChainPolicy.RevocationFlag = X509RevocationFlag.EndCertificateOnly;
-                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                chain.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
-                chain.Build(new X509Certificate2(childCert));
-                if (chain.ChainElements == null || chain.ChainElements.Count <= 0)
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
+                chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority | X509VerificationFlags.IgnoreEndRevocationUnknown;
+                if (!chain.Build(new X509Certificate2(childCert)) || chain.ChainElements == null || chain.ChainElements.Count <= 0)
                 {
                     return false;
                 }

@@ -23,6 +23,7 @@ namespace BelvoVik.Tac.ClientServices.Common.Core.Utils
         /// false: Could not verify the strong name's signature.
         /// </returns>
         [DllImport("mscoree.dll", CharSet = CharSet.Unicode)]
+        [return: MarshalAs(UnmanagedType.U1)]
         private static extern bool StrongNameSignatureVerificationEx(string wszFilePath, bool fForceVerification, ref bool pfWasVerified);
 
         /// <summary>
