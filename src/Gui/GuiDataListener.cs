@@ -173,6 +173,18 @@ namespace BelvoVik.Tac.ClientServices.Core.Gui
 			finally
 			{
 				_isSendingData = false;
+
+				// Wait for the next request, unless the listener was disposed.
+				try
+				{
+					if (_disposedFlag == 0)
+					{
+						_lister.BeginGetContext(EndGetContext, null);
+					}
+				}
+				catch
+				{
+				}
 			}
 		}
 
