@@ -31,7 +31,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Tests
 
             Assert.Equal(206, response.StatusCode);
             var result = JObject.Parse(Site.DecryptAnswer(Encoding.UTF8.GetString(response.Body)));
-            Assert.Equal("Unable to build child command: NoSuchCommand", (string)result["Message"]);
+            Assert.Equal("Unable to build child command: NoSuchCommand\n", (string)result["Message"]);
             Assert.NotNull(result["ResultSet"]["HealthCheck"]);
         }
 

@@ -242,7 +242,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Validation
 								if (state == SiteApproveState.ApprovedAlways || state == SiteApproveState.ApprovedPeriod || state == SiteApproveState.ApprovedToday || state == SiteApproveState.BlockedPermanently)
 								{
 									newSiteEntry = new SiteEntry();
-									newSiteEntry.Address = siteAddress;
+									newSiteEntry.Address = address;
 									sites.Add(newSiteEntry);
 								}
 							}

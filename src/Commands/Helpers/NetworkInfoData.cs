@@ -90,7 +90,10 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Helpers
             {
                 waitHandle = state as ManualResetEvent;
 
-                _domainCheckOnline = Domain.GetComputerDomain().Name;
+                using (var domain = Domain.GetComputerDomain())
+                {
+                    _domainCheckOnline = domain.Name;
+                }
                 // Return only if success.
                 return;
             }

@@ -115,12 +115,11 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Processing
                 // Builds instance.
                 this.Monitor.Debug("Building child command: {0}", name);
                 // A child that cannot be built always counts as a failure, whatever IgnoreFailures
-                // says. Its message is assigned rather than appended, so only the last build
-                // failure's text remains in the batch message.
+                // says. Its message is appended to the batch message, one line each.
                 ICommand<ICommandParameters, ICommandResult> command = CommandInterpreter.BuildCommand(childContext);
                 if (command == null)
                 {
-                    this.Result.Message = String.Format("Unable to build child command: {0}", name);
+                    this.Result.Message += String.Format("Unable to build child command: {0}\n", name);
                     failures++;
                     continue;
                 }

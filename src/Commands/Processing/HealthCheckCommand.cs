@@ -160,7 +160,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Processing
                 availableCoresVersion = availableCoresVersion + version + ";";
             }
 
-            if (!availableCoresVersion.Contains(productVersion))
+            if (!(";" + availableCoresVersion).Contains(";" + productVersion + ";"))
             {
                 availableCoresVersion = availableCoresVersion + productVersion + ";";
             }
