@@ -302,11 +302,11 @@ namespace BelvoVik.Tac.ClientServices.Core.VpnAlwaysOn
                         bool nicFound = false;
                         if (_trustedDns.Count > 0 && addresses != null && addresses.Count > 0)
                         {
-                            foreach (IPAddress t in _trustedDns)
+                            foreach (IPAddress trustedDnsAddress in _trustedDns)
                             {
-                                foreach (IPAddress t1 in addresses)
+                                foreach (IPAddress dnsAddress in addresses)
                                 {
-                                    if (t.Equals(t1))
+                                    if (trustedDnsAddress.Equals(dnsAddress))
                                     {
                                         nicFound = true;
 
@@ -427,9 +427,9 @@ namespace BelvoVik.Tac.ClientServices.Core.VpnAlwaysOn
 
                 _log.Info("Will disconnect VPN connection. VPN state: " + _state + ".");
 
-                bool timedOut;
+                bool exited;
                 string fullFilePath = Environment.ExpandEnvironmentVariables(@"%SystemRoot%\System32\rasdial.exe");
-                uint result = ProcessHelper.StartProcessInActiveSession(fullFilePath, Path.GetDirectoryName(fullFilePath), @"""TAC Gateway VPN"" /disconnect", true, true, 60000, true, out timedOut);
+                uint result = ProcessHelper.StartProcessInActiveSession(fullFilePath, Path.GetDirectoryName(fullFilePath), @"""TAC Gateway VPN"" /disconnect", true, true, 60000, true, out exited);
                 _state = VpnState.None;
 
                 _lastDetectionTime = DateTime.MinValue;

@@ -38,19 +38,19 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Processing {
         /// </summary>
         /// <param name="context"></param>
         public override void Run(CommandContext context) {
-            uint pid = 0;
+            uint rasExitCode = 0;
 
             Result = new StartHttpVpnResult();
             Result.ErrorCode = -1;
 
-            var isImpersonating = false;
+            var hasExited = false;
 
             State = CommandState.Running;
 
             try {
                 // rasdial.exe "TAC Gateway VPN" "123456" /domain:ABC
-                var rasdfilePath = Environment.ExpandEnvironmentVariables(@"%SystemRoot%\System32\rasdial.exe");
-                var rasdfileArguments = '"' + VpnConnectionName + '"';
+                var rasdialPath = Environment.ExpandEnvironmentVariables(@"%SystemRoot%\System32\rasdial.exe");
+                var rasdialArguments = '"' + VpnConnectionName + '"';
                 bool connectionExists = false;
 
                 if (Parameters.CloseVpnConnection) {
@@ -60,7 +60,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Processing {
                     
                     // Close any existing connection.
                     // Disconnect will fail if connection has not been established
-                    var rasRcDisconnect = ProcessHelper.StartProcessInActiveSession(rasdfilePath, Path.GetDirectoryName(rasdfilePath), rasdfileArguments + " /disconnect", true, true, 60000, true, out isImpersonating);
+                    var rasRcDisconnect = ProcessHelper.StartProcessInActiveSession(rasdialPath, Path.GetDirectoryName(rasdialPath), rasdialArguments + " /disconnect", true, true, 60000, true, out hasExited);
 
                     this.Monitor.Info("StartHttpVpnCommand.Run(). Disconnect exit code: " + rasRcDisconnect + ".");
 
@@ -206,9 +206,9 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Processing {
                 if (connectionExists) {
                     // Close any existing connection.
                     // Disconnect will fail if connection has not been established
-                    var rasRcDisconnect = ProcessHelper.StartProcessInActiveSession(rasdfilePath, Path.GetDirectoryName(rasdfilePath), rasdfileArguments + " /disconnect", true, true, 60000, true, out isImpersonating);
+                    var rasRcDisconnect = ProcessHelper.StartProcessInActiveSession(rasdialPath, Path.GetDirectoryName(rasdialPath), rasdialArguments + " /disconnect", true, true, 60000, true, out hasExited);
 
-                    if (!isImpersonating) {
+                    if (!hasExited) {
                         this.Monitor.Warning("StartHttpVpnCommand.Run(). Disconnect process has not exited.");
                     }
                     else {
@@ -218,30 +218,28 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Processing {
                     DoFlushDns();
                 }
 
-                var ras = '"' + VpnConnectionName + '"';
-
                 this.Monitor.Debug("StartHttpVpnCommand.Run(). RAS login: " + this.Parameters.LN + "; domain: " + this.Parameters.LD + ". pwd: " + (string.IsNullOrEmpty(this.Parameters.LP) ? "(null)" : "***"));
 
-                pid = 0;
+                rasExitCode = 0;
 
                 try {
                     Monitor.Info("StartHttpVpnCommand.Run(). Will start connection.");
 
                     Monitor.Debug("StartHttpVpnCommand.Run(). Token: \"" + (string.IsNullOrEmpty(Parameters.Token) ? "(null)" : "***") + "\". IntPtr.Size: " + IntPtr.Size + ".");
                     
-                    isImpersonating = false;
+                    hasExited = false;
 
                     // Create connection...
                     Monitor.Info("StartHttpVpnCommand.Run(). Will use API.");
 
-                    isImpersonating = true;
+                    hasExited = true;
 
                     SessionManagement.RunCodeAsCurrentInteractiveUser(a => {
-                        pid = (uint)RasManager.Connect(this.Monitor, true, VpnConnectionName, this.Parameters.LN, this.Parameters.LP, this.Parameters.LD);
+                        rasExitCode = (uint)RasManager.Connect(this.Monitor, true, VpnConnectionName, this.Parameters.LN, this.Parameters.LP, this.Parameters.LD);
                         return;
                     });
 
-                    Monitor.Info("StartHttpVpnCommand.Run(). RAS call done. Exit code: " + pid + ". Has exited: " + isImpersonating + ".");
+                    Monitor.Info("StartHttpVpnCommand.Run(). RAS call done. Exit code: " + rasExitCode + ". Has exited: " + hasExited + ".");
 
                     #region Configure registry
 
@@ -284,28 +282,28 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Processing {
 
                     #endregion // Configure registry
 
-                    if (pid == 756) {
+                    if (rasExitCode == 756) {
                         Result.Status = "OK";
                         Result.ErrorCode = 0;
                         Result.Message = "Command executed successfully.";
                         State = CommandState.Completed;
                         return;
                     }
-                    else if (isImpersonating) {
-                        if (pid == 619 || pid == 720) {
+                    else if (hasExited) {
+                        if (rasExitCode == 619 || rasExitCode == 720) {
                             DoFlushDns();
 
                             Result.ErrorCode = -1;
                             Result.Status = "Error";
-                            Result.Message = "Unable to update VPN connection now. Please re-try in a few moments. State: " + pid + ".";
+                            Result.Message = "Unable to update VPN connection now. Please re-try in a few moments. State: " + rasExitCode + ".";
                             State = CommandState.Failed;
                             return;
                         }
-                    } // else if (isImpersonating) {
+                    } // else if (hasExited) {
 
-                    if (pid == 0) {
+                    if (rasExitCode == 0) {
                         // Success
-                        // Configure2 VPN Routes
+                        // Configure VPN routes
                         if (!string.IsNullOrEmpty(Parameters.ClientRoutes) && Parameters.ClientRoutes.Length > 3) {
                             // Get GW IP address.
                             // 2017-12-14. Allowed also using login domain, as GW FQDN used in VPN connection name
@@ -509,10 +507,10 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Processing {
                                     }
 
                                     if (!routeAddSuccess) {
-                                        var rasRcDisconnect = ProcessHelper.StartProcessInActiveSession(rasdfilePath, Path.GetDirectoryName(rasdfilePath), rasdfileArguments + " /disconnect", true, true, 30000, true, out isImpersonating);
+                                        var rasRcDisconnect = ProcessHelper.StartProcessInActiveSession(rasdialPath, Path.GetDirectoryName(rasdialPath), rasdialArguments + " /disconnect", true, true, 30000, true, out hasExited);
                                         DoFlushDns();
 
-                                        if (!isImpersonating) {
+                                        if (!hasExited) {
                                             Monitor.Warning("StartHttpVpnCommand.Run(). Disconnect (route) process has not exited.");
                                         }
                                         else {
@@ -529,10 +527,10 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Processing {
                             }
                             else {
                                 Monitor.Info("StartHttpVpnCommand.Run(). Unable to find VPN interface index.");
-                                var rasRcDisconnect = ProcessHelper.StartProcessInActiveSession(rasdfilePath, Path.GetDirectoryName(rasdfilePath), rasdfileArguments + " /disconnect", true, true, 30000, true, out isImpersonating);
+                                var rasRcDisconnect = ProcessHelper.StartProcessInActiveSession(rasdialPath, Path.GetDirectoryName(rasdialPath), rasdialArguments + " /disconnect", true, true, 30000, true, out hasExited);
                                 DoFlushDns();
 
-                                if (!isImpersonating) {
+                                if (!hasExited) {
                                     Monitor.Warning("StartHttpVpnCommand.Run(). Disconnect (IF) process has not exited.");
                                 }
                                 else {
@@ -553,26 +551,24 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Processing {
                         Monitor.Info("StartHttpVpnCommand.Run(). VPN started.");
                     }
                     else {
-                        Monitor.Error("StartHttpVpnCommand.Run(). Unable to start VPN connection. Return code: " + pid + ". hasExited: " + isImpersonating + ".");
+                        Monitor.Error("StartHttpVpnCommand.Run(). Unable to start VPN connection. Return code: " + rasExitCode + ". hasExited: " + hasExited + ".");
                     }
                 }
                 finally {
-                    StringUtils.Clear(ras);
-
                     if (!string.IsNullOrEmpty(this.Parameters.LP))
                     {
                         StringUtils.Clear(this.Parameters.LP);
                     }
                 }
 
-                if (isImpersonating && pid != 0) {
+                if (hasExited && rasExitCode != 0) {
                     Result.ErrorCode = -1;
                     Result.Status = "Error";
-                    Result.Message = "Error during HTTP VPN processing. Error code: " + pid + ".";
+                    Result.Message = "Error during HTTP VPN processing. Error code: " + rasExitCode + ".";
                     State = CommandState.Failed;
                     return;
                 }
-                else if (!isImpersonating) {
+                else if (!hasExited) {
                     Result.ErrorCode = -1;
                     Result.Status = "Error";
                     Result.Message = "Error during HTTP VPN processing. Unable to connect. Timeout.";
