@@ -26,19 +26,19 @@ namespace BelvoVik.Tac.ClientServices.Core.Utils
 
         internal static byte[] DownloadContent(string url, byte[] upload, int timeout)
         {
-            uint SessionID = SessionManagement.GetSessionId();
-            bool Success = false;
+            uint sessionId = SessionManagement.GetSessionId();
+            bool protocolsSet = false;
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                Success = true;
+                protocolsSet = true;
             }
             catch (Exception ex)
             {
                 Log.Info("ContentDownloader.DownloadContent(). Unable to set TLS protocol. Err: " + ex.Message);
             }
 
-            if (!Success)
+            if (!protocolsSet)
             {
                 try
                 {
@@ -49,8 +49,8 @@ namespace BelvoVik.Tac.ClientServices.Core.Utils
                 }
             }
 
-            IntPtr UserToken;
-            if (!SessionManagement.WTSQueryUserToken(SessionID, out UserToken))
+            IntPtr userToken;
+            if (!SessionManagement.WTSQueryUserToken(sessionId, out userToken))
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error(), "User token query failed.");
             }
@@ -58,7 +58,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Utils
             try
             {
                 IntPtr hDupToken = IntPtr.Zero;
-                bool Impersonate = false;
+                bool profileLoaded = false;
 
                 NativeMethods.ProfileInfo profileInfo = new NativeMethods.ProfileInfo();
 
@@ -67,7 +67,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Utils
                     try
                     {
                         if (!NativeMethods.DuplicateTokenEx(
-                                UserToken,
+                                userToken,
                                 NativeMethods.TOKEN_ASSIGN_PRIMARY | NativeMethods.TOKEN_ALL_ACCESS,
                                 IntPtr.Zero,
                                 NativeMethods.SECURITY_IMPERSONATION_LEVEL.SecurityImpersonation,
@@ -83,8 +83,8 @@ namespace BelvoVik.Tac.ClientServices.Core.Utils
                             profileInfo.dwSize = Marshal.SizeOf(profileInfo);
                             profileInfo.lpUserName = newId.Name;
                             profileInfo.dwFlags = NativeMethods.PI_NOUI;
-                            Impersonate = NativeMethods.LoadUserProfile(hDupToken, ref profileInfo);
-                            if (!Impersonate)
+                            profileLoaded = NativeMethods.LoadUserProfile(hDupToken, ref profileInfo);
+                            if (!profileLoaded)
                             {
                                 throw new InvalidOperationException(
                                     "Unable to load user profile. Error: " +
@@ -192,7 +192,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Utils
                     }
                     finally
                     {
-                        if (Impersonate && (profileInfo.hProfile != IntPtr.Zero))
+                        if (profileLoaded && (profileInfo.hProfile != IntPtr.Zero))
                         {
                             NativeMethods.UnloadUserProfile(hDupToken, profileInfo.hProfile);
                         }
@@ -208,9 +208,9 @@ namespace BelvoVik.Tac.ClientServices.Core.Utils
             }
             finally
             {
-                if (UserToken != IntPtr.Zero)
+                if (userToken != IntPtr.Zero)
                 {
-                    NativeMethods.CloseHandle(UserToken);
+                    NativeMethods.CloseHandle(userToken);
                 }
             }
         }

@@ -58,7 +58,7 @@ public class UpdateHostCoreCommand : CommandBase<UpdateHostCoreParameters, Updat
         try
         {
             sourceTempPath = Path.GetTempFileName();
-            string exeTempPath = "", exeFileName = "";
+            string exePath = "", exeFileName = "";
             using (var fs = new FileStream(sourceTempPath, FileMode.Create, FileAccess.Write, FileShare.Read))
             using (var ms = new MemoryStream(bytes))
             {
@@ -79,10 +79,10 @@ public class UpdateHostCoreCommand : CommandBase<UpdateHostCoreParameters, Updat
                 fs.Lock(0, fs.Length);
                 try
                 {
-                    X509Certificate updDll, client;
+                    X509Certificate sourceCertificate, hostCertificate;
 
                     // Try to load source file's certificate.
-                    try { updDll = X509Certificate.CreateFromSignedFile(sourceTempPath); }
+                    try { sourceCertificate = X509Certificate.CreateFromSignedFile(sourceTempPath); }
                     catch (Exception ex) { throw new InvalidOperationException("Unable to load certificate from file.", ex); }
 
                     // Try to verify source certificate using OS.
@@ -95,14 +95,14 @@ public class UpdateHostCoreCommand : CommandBase<UpdateHostCoreParameters, Updat
                     {
                         using (var process = Process.GetCurrentProcess())
                         {
-                            exeTempPath = process.MainModule.FileName;
-                            client = X509Certificate.CreateFromSignedFile(exeTempPath);
+                            exePath = process.MainModule.FileName;
+                            hostCertificate = X509Certificate.CreateFromSignedFile(exePath);
                         }
                     }
                     catch (Exception ex) { throw new InvalidOperationException("Unable to load certificate from EXE file.", ex); }
 
                     // Try to verify source file against certificate of current binary.
-                    if (!AuthentiCodeHelper.IsChildCertificateExpected(client, updDll))
+                    if (!AuthentiCodeHelper.IsChildCertificateExpected(hostCertificate, sourceCertificate))
                         throw new InvalidOperationException("Main EXE file's certificate doesn't match DLL's certificate.");//EXE cert doesn't match DLL cert.
                 }
                 finally
@@ -114,7 +114,7 @@ public class UpdateHostCoreCommand : CommandBase<UpdateHostCoreParameters, Updat
                 lock (SyncRoot)
                 {
                     // Get existing file path and check if it exists.
-                    var baseDirectory = Path.GetFullPath(new FileInfo(exeTempPath).DirectoryName);
+                    var baseDirectory = Path.GetFullPath(new FileInfo(exePath).DirectoryName);
                     var existPath = Path.GetFullPath(Path.Combine(baseDirectory, exeFileName));
                     var baseDirectoryPrefix = baseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
                     if (!existPath.StartsWith(baseDirectoryPrefix, StringComparison.OrdinalIgnoreCase))
@@ -134,7 +134,7 @@ public class UpdateHostCoreCommand : CommandBase<UpdateHostCoreParameters, Updat
                     // Set restart flag.
                     Environment.SetEnvironmentVariable("TAC-RESTART-NEEDED", "1");
 
-                    var readyFilePath = Path.Combine(new FileInfo(exeTempPath).DirectoryName, "ready.dat");
+                    var readyFilePath = Path.Combine(new FileInfo(exePath).DirectoryName, "ready.dat");
                     try { File.Delete(readyFilePath); }
                     catch { }
                 }

@@ -116,14 +116,14 @@ namespace BelvoVik.Tac.ClientServices.Common.Core.Native
             using (WinTrust.WinTrustData trustData = new WinTrust.WinTrustData(fileName, fileHandle))
             {
                 Guid guidVerifyV2 = new System.Guid(WinTrustActionGenericVerifyV2);
-                WinTrust.WinVerifyTrustResult isTrusted = WinTrust.WinVerifyTrust(INVALID_HANDLE_VALUE, guidVerifyV2, trustData);
-                _lastReturnCode = (Int32)isTrusted;
+                WinTrust.WinVerifyTrustResult trustResult = WinTrust.WinVerifyTrust(INVALID_HANDLE_VALUE, guidVerifyV2, trustData);
+                _lastReturnCode = (Int32)trustResult;
 
                 // default to the outcome of the library function
-                Boolean trusted = (isTrusted == WinTrust.WinVerifyTrustResult.Success);
+                Boolean trusted = (trustResult == WinTrust.WinVerifyTrustResult.Success);
 
                 // unknown authority error? (presumed causes: invalid machine time, custom CA certificate in the chain)
-                if (trusted == false && isTrusted == WinTrust.WinVerifyTrustResult.CERT_E_CHAINING)
+                if (trusted == false && trustResult == WinTrust.WinVerifyTrustResult.CERT_E_CHAINING)
                 {
                     // see if the signer is expected based on the subject and issuer
                     try
@@ -233,9 +233,9 @@ namespace BelvoVik.Tac.ClientServices.Common.Core.Native
                 if (childSubject.StartsWith(targetSubject, StringComparison.OrdinalIgnoreCase))
                 {
                     validChildSubject = true;
-                    foreach (var targetIssuer in TargetSubjectList)
+                    foreach (var parentTargetSubject in TargetSubjectList)
                     {
-                        if (parentSubject.StartsWith(targetIssuer, StringComparison.OrdinalIgnoreCase))
+                        if (parentSubject.StartsWith(parentTargetSubject, StringComparison.OrdinalIgnoreCase))
                         {
                             validParentSubject = true;
                         }
@@ -254,9 +254,9 @@ namespace BelvoVik.Tac.ClientServices.Common.Core.Native
                 if (childIssuer.StartsWith(targetIssuer, StringComparison.OrdinalIgnoreCase))
                 {
                     validChildIssuer = true;
-                    foreach (var issuerSubject in TargetIssuerList)
+                    foreach (var parentTargetIssuer in TargetIssuerList)
                     {
-                        if (parentIssuer.StartsWith(issuerSubject, StringComparison.OrdinalIgnoreCase))
+                        if (parentIssuer.StartsWith(parentTargetIssuer, StringComparison.OrdinalIgnoreCase))
                         {
                             validParentIssuer = true;
                         }
