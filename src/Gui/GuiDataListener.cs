@@ -48,10 +48,10 @@ namespace BelvoVik.Tac.ClientServices.Core.Gui
 			while (true)
 			{
 				// Get a random port
-				var l = new TcpListener(IPAddress.Loopback, 0);
-				l.Start();
-				var port = ((IPEndPoint)l.LocalEndpoint).Port;
-				l.Stop();
+				var portProbe = new TcpListener(IPAddress.Loopback, 0);
+				portProbe.Start();
+				var port = ((IPEndPoint)portProbe.LocalEndpoint).Port;
+				portProbe.Stop();
 
 				try
 				{
@@ -112,32 +112,27 @@ namespace BelvoVik.Tac.ClientServices.Core.Gui
 					return;
 				}
 
-				var reader = context.Request;
+				var request = context.Request;
 
-				if (reader.ContentLength64 > 0)
+				if (request.ContentLength64 > 0)
 				{
 					byte[] respToClient = null;
 
-					using (var s2 = new MemoryStream())
+					using (var requestBody = new MemoryStream())
 					{
 						int read;
 						var buffer = new byte[8192];
 
-						while ((read = reader.InputStream.Read(buffer, 0, buffer.Length)) > 0)
+						while ((read = request.InputStream.Read(buffer, 0, buffer.Length)) > 0)
 						{
-							s2.Write(buffer, 0, read);
+							requestBody.Write(buffer, 0, read);
 						}
 
-						var DataReceivedHandler = DataReceived;
+						var dataReceivedHandler = DataReceived;
 
-						if (DataReceivedHandler != null)
+						if (dataReceivedHandler != null)
 						{
-							var resp = DataReceivedHandler(s2.ToArray());
-
-							if (resp != null)
-							{
-								respToClient = resp;
-							}
+							respToClient = dataReceivedHandler(requestBody.ToArray());
 						}
 					}
 

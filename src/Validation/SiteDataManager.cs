@@ -227,11 +227,11 @@ namespace BelvoVik.Tac.ClientServices.Core.Validation
 							SiteEntry newSiteEntry = null;
 							var found = false;
 
-							foreach (var o in sites)
+							foreach (var site in sites)
 							{
-								if (StringComparer.OrdinalIgnoreCase.Equals(o.Address, address))
+								if (StringComparer.OrdinalIgnoreCase.Equals(site.Address, address))
 								{
-									newSiteEntry = o;
+									newSiteEntry = site;
 									found = true;
 									break;
 								}
@@ -296,8 +296,6 @@ namespace BelvoVik.Tac.ClientServices.Core.Validation
 		{
 			Log.Debug("SiteDataManager.SaveSites(). userId: \"" + userId + "\".");
 
-			var userUniqueId = userId;
-
 			using (var mutex = new Mutex(false, @"Global\" + LockMutexId))
 			{
 				bool mutexAcquired;
@@ -338,7 +336,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Validation
 						{
 							var uid = userNode.SelectSingleNode("id");
 
-							if (uid != null && StringComparer.OrdinalIgnoreCase.Equals(uid.InnerText, userUniqueId))
+							if (uid != null && StringComparer.OrdinalIgnoreCase.Equals(uid.InnerText, userId))
 							{
 								userNodeToUpdate = userNode;
 								break;
@@ -355,21 +353,21 @@ namespace BelvoVik.Tac.ClientServices.Core.Validation
 						{
 							using (var writer = new XmlTextWriter(buffer, new UTF8Encoding(false)))
 							{
-								writer.WriteElementString("id", string.Empty, userUniqueId);
+								writer.WriteElementString("id", string.Empty, userId);
 								writer.WriteStartElement("sites");
 
-								var s = new List<string>();
+								var savedAddresses = new List<string>();
 
 								foreach (var site in sites)
 								{
-									var i = s.BinarySearch(site.Address, StringComparer.OrdinalIgnoreCase);
+									var i = savedAddresses.BinarySearch(site.Address, StringComparer.OrdinalIgnoreCase);
 
 									if (i > -1)
 									{
 										continue;
 									}
 
-									s.Insert(~i, site.Address);
+									savedAddresses.Insert(~i, site.Address);
 
 									writer.WriteStartElement("site");
 									writer.WriteElementString("guid", string.Empty, site.Guid);
@@ -430,11 +428,11 @@ namespace BelvoVik.Tac.ClientServices.Core.Validation
 
 			var list = LoadSites();
 
-			foreach (var o in list)
+			foreach (var site in list)
 			{
-				if (StringComparer.OrdinalIgnoreCase.Equals(o.Address, address))
+				if (StringComparer.OrdinalIgnoreCase.Equals(site.Address, address))
 				{
-					return o;
+					return site;
 				}
 			}
 
