@@ -58,8 +58,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands
 
             if (this.StatusDescription != null)
             {
-                string statusDescription = this.StatusDescription.Replace("\r\n", "<br />").Replace("\n", "<br />");
-                httpResponse.StatusMessage = statusDescription;
+                httpResponse.StatusMessage = this.StatusDescription.Replace("\r\n", "<br />").Replace("\n", "<br />");
             }
 
             if (!string.IsNullOrEmpty(this.Body))

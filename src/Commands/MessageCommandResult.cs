@@ -64,8 +64,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands
         /// </returns>
         public string ToJsonString()
         {
-            string text = JsonConvert.SerializeObject(this);
-            return text;
+            return JsonConvert.SerializeObject(this);
         }
     }
 }

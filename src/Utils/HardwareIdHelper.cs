@@ -22,14 +22,13 @@ namespace BelvoVik.Tac.ClientServices.Core.Utils
 
         private static string GetHash(string s)
         {
-            using (var sec = new OwnSha256CryptoServiceProvider())
+            using (var sha256 = new OwnSha256CryptoServiceProvider())
             {
-                var bt = Encoding.UTF8.GetBytes(s);
-                bt = sec.ComputeHash(bt);
+                var hash = sha256.ComputeHash(Encoding.UTF8.GetBytes(s));
                 var sb = new StringBuilder(64);
-                for (int i = 0; i < bt.Length; i++)
+                for (int i = 0; i < hash.Length; i++)
                 {
-                    sb.Append(bt[i].ToString("X2"));
+                    sb.Append(hash[i].ToString("X2"));
                 }
                 return sb.ToString();
             }

@@ -33,10 +33,9 @@ namespace BelvoVik.Tac.ClientServices.Core.Utils
                 var cmdMon = new CommandMonitor("EngineEventSource");
                 cmdMon.Error(sb.ToString(), false);
             }
-            catch (Exception error2)
+            catch (Exception logError)
             {
-                Type type = typeof(Helper);
-                lock (type)
+                lock (typeof(Helper))
                 {
                     try
                     {
@@ -45,7 +44,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Utils
                         {
                             fileName = Path.Combine(new FileInfo(currentProcess.MainModule.FileName).DirectoryName, fileName);
                         }
-                        File.AppendAllText(fileName, DateTime.UtcNow.ToString("M/d/yyyy HH:mm:ss.fffffff") + ": " + sb + "\r\n\r\nLog error: " + error2 + "\r\n\r\n\r\n");
+                        File.AppendAllText(fileName, DateTime.UtcNow.ToString("M/d/yyyy HH:mm:ss.fffffff") + ": " + sb + "\r\n\r\nLog error: " + logError + "\r\n\r\n\r\n");
                     }
                     catch
                     {

@@ -8,12 +8,12 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Helpers
 
         internal static IntPtr Add(IntPtr a, int b)
         {
-            return (IntPtr)((Int64)(IntPtr)a + b);
+            return (IntPtr)((Int64)a + b);
         }
 
         internal static Int64 Subtract(IntPtr a, IntPtr b)
         {
-            return (Int64)(IntPtr)a - (Int64)(IntPtr)b;
+            return (Int64)a - (Int64)b;
         }
 
         #endregion

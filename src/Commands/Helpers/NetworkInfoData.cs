@@ -1,5 +1,4 @@
 using System;
-using Org.BouncyCastle.Utilities;
 using System.DirectoryServices.ActiveDirectory;
 using System.Net.NetworkInformation;
 using System.Threading;

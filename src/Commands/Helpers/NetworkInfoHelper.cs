@@ -173,17 +173,17 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Helpers
             // information for the local computer. Interpret the returned information to determine if
             // the AD DS Domain or Workgroup participation status 
             // check for call rc == 0? "The operation was successful" : "failed"
-            int num = NetGetJoinInformation(null, out lpNameBuffer, out netJoinStatus);
+            int errorCode = NetGetJoinInformation(null, out lpNameBuffer, out netJoinStatus);
 
             if (lpNameBuffer != IntPtr.Zero) NetApiBufferFree(lpNameBuffer);
 
-            if (num == ERROR_SUCCESS)
+            if (errorCode == ERROR_SUCCESS)
             {
                 return (netJoinStatus == NetJoinStatus.NetSetupDomainName);
             }
             else
             {
-                throw new Win32Exception(num);
+                throw new Win32Exception(errorCode);
             }
         }
         #endregion

@@ -110,14 +110,14 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Helpers
                     return routeList;
                 }
 
-                IPForwardTable ft = (IPForwardTable)Marshal.PtrToStructure(forwardTablePtr, typeof(IPForwardTable));
+                IPForwardTable forwardTable = (IPForwardTable)Marshal.PtrToStructure(forwardTablePtr, typeof(IPForwardTable));
 
-                MIB_IPFORWARDROW[] table = new MIB_IPFORWARDROW[ft.Size];
-                IntPtr p = IntPtrHelper.Add(forwardTablePtr, Marshal.SizeOf(ft.Size));
-                for (int i = 0; i < ft.Size; ++i)
+                MIB_IPFORWARDROW[] table = new MIB_IPFORWARDROW[forwardTable.Size];
+                IntPtr rowPtr = IntPtrHelper.Add(forwardTablePtr, Marshal.SizeOf(forwardTable.Size));
+                for (int i = 0; i < forwardTable.Size; ++i)
                 {
-                    table[i] = (MIB_IPFORWARDROW)Marshal.PtrToStructure(p, typeof(MIB_IPFORWARDROW));
-                    p = IntPtrHelper.Add(p, Marshal.SizeOf(typeof(MIB_IPFORWARDROW)));
+                    table[i] = (MIB_IPFORWARDROW)Marshal.PtrToStructure(rowPtr, typeof(MIB_IPFORWARDROW));
+                    rowPtr = IntPtrHelper.Add(rowPtr, Marshal.SizeOf(typeof(MIB_IPFORWARDROW)));
                 }
 
                 for (int row = 0; row < table.Length; row++)
@@ -126,9 +126,9 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Helpers
                     {
                         var routeValue = new RouteEntry();
 
-                        routeValue.Destination = new IPAddress((long)(uint)table[row].dwForwardDest);
-                        routeValue.DestinationMask = new IPAddress((long)(uint)table[row].dwForwardMask);
-                        routeValue.Gateway = new IPAddress((long)(uint)table[row].dwForwardNextHop);
+                        routeValue.Destination = new IPAddress((long)table[row].dwForwardDest);
+                        routeValue.DestinationMask = new IPAddress((long)table[row].dwForwardMask);
+                        routeValue.Gateway = new IPAddress((long)table[row].dwForwardNextHop);
                         routeValue.Metric = table[row].dwForwardMetric1;
                         routeValue.InterfaceIndex = table[row].dwForwardIfIndex;
 

@@ -43,10 +43,10 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Helpers
         private static string EncryptRdpPassword(string pwd)
         {
 
-            byte[] tmpPasswordBin = ProtectedData.Protect(System.Text.Encoding.Unicode.GetBytes(pwd), null, DataProtectionScope.CurrentUser);
+            byte[] protectedPassword = ProtectedData.Protect(System.Text.Encoding.Unicode.GetBytes(pwd), null, DataProtectionScope.CurrentUser);
 
-            var sb = new StringBuilder(tmpPasswordBin.Length * 2);
-            foreach (byte currentByte in tmpPasswordBin)
+            var sb = new StringBuilder(protectedPassword.Length * 2);
+            foreach (byte currentByte in protectedPassword)
                 sb.Append(currentByte.ToString("X2"));
 
             return sb.ToString();
